@@ -1,0 +1,212 @@
+using System;
+using Solbera.Common.Data;
+
+namespace Solbera.NET.SDK
+{
+    /// <summary>
+    /// Each flag value is built from two bits: 0x1000 means triggered, 0x100 means completed. For
+    /// example, Completed is 0x1000 | 0x100 = 0x1100.
+    /// </summary>
+    enum IntegrationFlag
+    {
+        NoTrigger = 0x0 | 0x0,
+        TriggeredNotCompleted = 0x1000 | 0x0,
+        Completed = 0x1000 | 0x100,
+    }
+
+    /// <summary>
+    /// Groups of ten show the source of a failure: 1x parser, 2x socket, 3x instruction or spectrum
+    /// package, 4x device, 5x user.
+    /// </summary>
+    public enum NetSpectrometerErrorCode
+    {
+        /// <summary>
+        /// No error
+        /// </summary>
+        NoError = 0,
+
+        /// <summary>
+        /// Incorrect instruction length
+        /// </summary>
+        ParserRecvInvalidTotalLength = 10,
+
+        /// <summary>
+        /// Incorrect mark of communication packet
+        /// </summary>
+        ParserRecvSofMismatch = 11,
+
+        /// <summary>
+        /// Incorrect instruction which does not match to the length of the instruction
+        /// </summary>
+        ParserRecvInvalidDataLength = 12,
+
+        /// <summary>
+        /// 15 and 16 mark unexpected failures while parsing received packets and while building
+        /// packets to send.
+        /// </summary>
+        ParserRecvUnexpectedError = 15,
+        ParserSendUnexpectedError = 16,
+
+        /// <summary>
+        /// Instruction length mismatch
+        /// </summary>
+        SocketSendDataLengthMismatch = 21,
+
+        /// <summary>
+        /// Communication error
+        /// </summary>
+        SocketSendSocketException = 22,
+
+        SocketRecvSocketException = 23,
+        SocketRecvStateCodeError = 24,
+        /// <summary>
+        /// Raised once every receive retry has failed.
+        /// </summary>
+        SocketRecvAllAttemptsFailed = 25,
+        SocketForReceiveReadyTimeout = 26,
+
+        /// <summary>
+        /// （Can not occor now）
+        /// </summary>
+        InstructionFormatError = 31,
+
+        /// <summary>
+        /// State code incorrect
+        /// </summary>
+        SpectrumStateCodeMismatch = 32,
+        SpectrumPackageNumberMismatch = 33,
+
+        /// <summary>
+        /// Request memory area 
+        /// </summary>
+        SpectrumPackageAddressError = 34,
+
+        /// <summary>
+        /// Set time in strobe or switch mode failed.
+        /// </summary>
+        DeviceTrigSwitchFailed = 41,
+
+        DeviceInvalidAvgNum = 42,
+        DeviceInvalidInput = 43,
+        DeviceFrameLost = 44,
+        DeviceFeatureNotSupported = 45,
+        DeviceSettingNotChanged = 46,
+
+        /// <summary>
+        /// Version can not be resolved.
+        /// </summary>
+        FirmwareVersionUnparsable = 47,
+
+        /// <summary>
+        /// Reported when the caller stops an operation, for example through
+        /// ForceStopGetBufferedSpectra.
+        /// </summary>
+        UserCancel = 51
+    }
+    /// <summary>
+    /// State byte of a packet. The high nibble shows its kind: 0x0 request, 0x1 read reply, 0x2
+    /// write reply, 0x3 error, 0x4 buffer error.
+    /// </summary>
+    internal static class StateCode
+    {
+        public const byte Read = 0x00;
+        public const byte Write = 0x01;
+        public const byte Read_ACK = 0x10;
+        /// <summary>
+        /// Read reply that ends a response made of several packets.
+        /// </summary>
+        public const byte Read_ACK_Finished = 0x11;
+        public const byte Write_ACK = 0x20;
+        public const byte Read_Error = 0x30;
+        public const byte Write_Error = 0x31;
+        /// <summary>
+        /// Error state reported while integration has not yet finished.
+        /// </summary>
+        public const byte INTEGRATION_NOT_FINISHED = 0x32;
+
+        /// <summary>
+        /// Spectrometer buffer
+        /// </summary>
+        public const byte BufferStartAddr_Error = 0x40;
+        public const byte BufferEndAddr_Error = 0x41;
+        public const byte Buffer_Unavailable = 0x42;
+
+    }
+    /// <summary>
+    /// Operation bytes fall into blocks: parameters from 0 and 50, control from 100, data reads
+    /// from 150, buffered data from 200. Each byte must match the device, so existing values must
+    /// not be renumbered.
+    /// </summary>
+    internal static class OperationCode
+    {
+        #region 参数获取指令
+        public const byte TRDE_NM = 0x00;
+        public const byte HARD_VER = 0x01;
+        public const byte LOGIC_VER = 0x02;
+        public const byte SP_MAC = 0x03;
+        public const byte SP_IP = 0x04;
+        public const byte SP_NUM = 0x05;
+        public const byte PC_MAC = 0x06;
+        public const byte PC_IP = 0x07;
+        public const byte PC_NUM = 0x08;
+        public const byte ONVIF_FND = 0x09;
+        public const byte DEV_STAT = 0x0A;
+        public const byte SP_MASK = 0x0B;
+        /// <summary>
+        /// Calibration records (serial number, bad points and corrections) start at 50, apart from
+        /// the network parameters.
+        /// </summary>
+        public const byte SN = 0x32;   // 50
+        public const byte BPL = 0x33;  // 51
+        public const byte WCF = 0x34;  // 52
+        public const byte NLCF = 0x35; // 53
+        public const byte ICF = 0x36;  // 54
+        public const byte SCF = 0x37;  // 55
+        #endregion
+
+        #region 指令控制指令
+        public const byte ALL_RST = 0x64;  // 100
+        public const byte TRIG_RST = 0x65; // 101
+        public const byte SOFT_TRIG = 0x66; // 102
+        public const byte INT_TIME = 0x67;  // 103
+        public const byte TRIG_MODE = 0x68;   // 104
+        public const byte TRIG_SWT = 0x69;    // 105
+        public const byte PERD_SUM = 0x6A;    // 106
+        public const byte TEC_SW = 0x6B;      // 107
+        public const byte TEMP_SET = 0x6C;      // 108
+        public const byte TEMP_VAL = 0x6D;       // 109
+        public const byte AUTO_PUSH = 0x6E;   // 110
+        public const byte STROBE_MODE = 0x6F; // 111
+        public const byte STROBE_SWT = 0x70;  // 112
+        public const byte STROBE_DELAY = 0x71;// 113
+        public const byte STROBE_WIDTH = 0x72;// 114
+        public const byte STROBE_INTVAL = 0x73;// 115
+        /// <summary>
+        /// Infinite multiple strobe.
+        /// </summary>
+        public const byte INF_MULT = 0x74;     // 116  Infinite multiple strobe
+        public const byte GAIN_SET = 0x75;    // 117 电子学增益
+        public const byte PCB_TEMP = 0x76;    // 118 电源板温度
+        public const byte AVG_DATA = 0x77;    // 119 平均数据测量
+        public const byte CUR_AVG_CNT = 0x78;    // 120 
+        public const byte AVG_CLR = 0x79;    // 121 
+        #endregion
+
+        #region 数据获取指令
+        public const byte TRIG_FLAG = 0x96;  // 150
+        public const byte SGL_DATA = 0x97;    // 151
+        public const byte MULT_DATA = 0x98; // 152
+        public const byte AUTO_DATA = 0x99;  // 153
+        #endregion
+
+        #region 缓存数据 
+        /// <summary>
+        /// Buffer commands: 200 sets the mode, 201 starts, 202 stops and 203 clears.
+        /// </summary>
+        public const byte MOD_SDATA = 0xC8;  // 200
+        public const byte STAR_SDATA = 0xC9;  // 201
+        public const byte STOP_SDATA = 0xCA;  // 202
+        public const byte CLR_SDATA = 0xCB;  // 203
+        #endregion
+    }
+}
