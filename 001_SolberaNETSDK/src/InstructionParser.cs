@@ -1,5 +1,12 @@
 using System;
+using System.Buffers.Binary;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using Solbera.Common.Data;
+using Solbera.NET.SDK.Instructions;
+using Solbera.NET.SDK.Instructions.Parsers;
 
 namespace Solbera.NET.SDK
 {
@@ -152,6 +159,8 @@ namespace Solbera.NET.SDK
         public const byte ONVIF_FND = 0x09;
         public const byte DEV_STAT = 0x0A;
         public const byte SP_MASK = 0x0B;
+        public const byte LICENCE = 0x0C;
+        public const byte SP_RANGE = 0x0D;
         /// <summary>
         /// Calibration records (serial number, bad points and corrections) start at 50, apart from
         /// the network parameters.
@@ -190,6 +199,17 @@ namespace Solbera.NET.SDK
         public const byte AVG_DATA = 0x77;    // 119 平均数据测量
         public const byte CUR_AVG_CNT = 0x78;    // 120 
         public const byte AVG_CLR = 0x79;    // 121 
+        public const byte DEV_RST = 0x7A;    // 122
+        public const byte TRIG_DELAY = 0x7B; // 123
+        public const byte LAMP_LIFE = 0x7C;  // 124
+        public const byte BASELINE = 0x7D;   // 125
+        public const byte SMOOTH = 0x7E;     // 126
+        public const byte CCD_RDT = 0x7F;    // 127
+        public const byte TRIG_LOCK = 0x80;  // 128
+        public const byte ANA_PWR = 0x81;    // 129
+        public const byte SYNC_SWT = 0x82;   // 130
+        public const byte SYNC_TIME = 0x83;  // 131
+        public const byte FW_UPD = 0x84;     // 132
         #endregion
 
         #region 数据获取指令
@@ -208,5 +228,92 @@ namespace Solbera.NET.SDK
         public const byte STOP_SDATA = 0xCA;  // 202
         public const byte CLR_SDATA = 0xCB;  // 203
         #endregion
+    }
+
+    /// <summary>
+    /// Packet: [SOF][state][operation][data length, uint16][data]. Numbers are big-endian.
+    /// </summary>
+    internal class InstructionParser : IInstructionParser
+    {
+        public const byte SOF = 0xAA;
+        public const int HeaderLength = 5;
+
+        public Tuple<NetSpectrometerErrorCode, string> BytesToPackage(byte[] bytes, int length, out InstructionPkg package)
+        {
+            package = null;
+            try
+            {
+                if (length < HeaderLength)
+                    return Tuple.Create(NetSpectrometerErrorCode.ParserRecvInvalidTotalLength, $"A packet of {length} bytes is shorter than its header");
+                if (bytes[0] != SOF)
+                    return Tuple.Create(NetSpectrometerErrorCode.ParserRecvSofMismatch, $"The packet starts with 0x{bytes[0]:X2}, not 0x{SOF:X2}");
+                int dataLength = U16(bytes, 3);
+                if (HeaderLength + dataLength != length)
+                    return Tuple.Create(NetSpectrometerErrorCode.ParserRecvInvalidDataLength, $"{dataLength} data bytes do not fit a packet of {length} bytes");
+                package = new InstructionPkg { StateCode = bytes[1], OperationCode = bytes[2], Data = bytes.AsSpan(HeaderLength, dataLength).ToArray() };
+                return Tuple.Create(NetSpectrometerErrorCode.NoError, "");
+            }
+            catch (Exception e)
+            {
+                return Tuple.Create(NetSpectrometerErrorCode.ParserRecvUnexpectedError, e.Message);
+            }
+        }
+
+        public Tuple<NetSpectrometerErrorCode, string> PackageToBytes(InstructionPkg package, out byte[] bytes)
+        {
+            bytes = null;
+            try
+            {
+                bytes = Pack(SOF, package.StateCode, package.OperationCode, checked((ushort)package.Data.Length), package.Data);
+                return Tuple.Create(NetSpectrometerErrorCode.NoError, "");
+            }
+            catch (Exception e)
+            {
+                return Tuple.Create(NetSpectrometerErrorCode.ParserSendUnexpectedError, e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Lays values out one after another as the device reads them: numbers big-endian, bool
+        /// and byte as one byte, string as ASCII, byte arrays as they are, other lists item by item.
+        /// </summary>
+        internal static byte[] Pack(params object[] values)
+        {
+            var bytes = new List<byte>();
+            foreach (var value in values)
+            {
+                bytes.AddRange(value switch
+                {
+                    byte v => new[] { v },
+                    sbyte v => new[] { (byte)v },
+                    bool v => new[] { (byte)(v ? 1 : 0) },
+                    ushort v => Put(2, b => BinaryPrimitives.WriteUInt16BigEndian(b, v)),
+                    int v => Put(4, b => BinaryPrimitives.WriteInt32BigEndian(b, v)),
+                    uint v => Put(4, b => BinaryPrimitives.WriteUInt32BigEndian(b, v)),
+                    ulong v => Put(8, b => BinaryPrimitives.WriteUInt64BigEndian(b, v)),
+                    float v => Put(4, b => BinaryPrimitives.WriteSingleBigEndian(b, v)),
+                    double v => Put(8, b => BinaryPrimitives.WriteDoubleBigEndian(b, v)),
+                    string v => Encoding.ASCII.GetBytes(v),
+                    byte[] v => v,
+                    IEnumerable v => Pack(v.Cast<object>().ToArray()),
+                    _ => throw new ArgumentException($"{value} has no wire form"),
+                });
+            }
+            return bytes.ToArray();
+        }
+
+        private static byte[] Put(int length, Action<byte[]> write)
+        {
+            var bytes = new byte[length];
+            write(bytes);
+            return bytes;
+        }
+
+        internal static ushort U16(byte[] data, int at) => BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(at));
+        internal static int I32(byte[] data, int at) => BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(at));
+        internal static uint U32(byte[] data, int at) => BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(at));
+        internal static ulong U64(byte[] data, int at) => BinaryPrimitives.ReadUInt64BigEndian(data.AsSpan(at));
+        internal static float F32(byte[] data, int at) => BinaryPrimitives.ReadSingleBigEndian(data.AsSpan(at));
+        internal static double F64(byte[] data, int at) => BinaryPrimitives.ReadDoubleBigEndian(data.AsSpan(at));
     }
 }
