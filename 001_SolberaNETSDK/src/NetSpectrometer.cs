@@ -76,6 +76,8 @@ namespace Solbera.NET.SDK
                 try
                 {
                     var bytes = udp.Receive(ref remote);
+                    if (udp != client)
+                        return;
                     var error = parser.BytesToPackage(bytes, bytes.Length, out var package);
                     if (error.Item1 != NoError)
                         Fail(error.Item1, error.Item2);

@@ -1,11 +1,15 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Solbera.Common.Data;
 using Solbera.NET.SDK;
+using Solbera.NET.SDK.Instructions;
 using Xunit;
+using static Solbera.NET.SDK.InstructionParser;
 using static Solbera.NET.SDK.NetSpectrometerErrorCode;
 
 namespace Solbera.Tests
@@ -113,6 +117,32 @@ namespace Solbera.Tests
             device.Start("127.0.0.1", port);
             Assert.True(back.Wait(5000));
             Assert.True(spectrometer.DisableHeartbeat());
+        }
+
+        [Theory]
+        [InlineData(StateCode.Read_ACK_Finished, 2, SpectrumPackageNumberMismatch)]
+        [InlineData(StateCode.Write_ACK, 1, SpectrumStateCodeMismatch)]
+        public void BrokenFramesAreRefused(byte state, ushort number, NetSpectrometerErrorCode expected)
+        {
+            device.Stop();
+            using var fake = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+            Task.Run(() =>
+            {
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                for (int request = 0; request < 2; request++)
+                {
+                    byte op = fake.Receive(ref from)[2];
+                    var replies = op == OperationCode.TRIG_FLAG ? new[] { (StateCode.Read_ACK, Pack((int)IntegrationFlag.Completed)) }
+                        : new[] { (StateCode.Read_ACK, Pack((ushort)0, 0, 1000, (byte)0, (ushort)1, (byte)0, 25.0, false, (ushort)7)), (state, Pack(number)) };
+                    foreach (var (replyState, data) in replies)
+                    {
+                        new InstructionParser().PackageToBytes(new InstructionPkg { StateCode = replyState, OperationCode = op, Data = data }, out var bytes);
+                        fake.Send(bytes, bytes.Length, from);
+                    }
+                }
+            });
+            Assert.False(spectrometer.GetAllPixels(out SpectrumData _));
+            Assert.Equal(expected, LastError());
         }
     }
 }
