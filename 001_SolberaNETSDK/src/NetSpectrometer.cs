@@ -208,12 +208,14 @@ namespace Solbera.NET.SDK
             new Thread(() => Receive(udp, received, frames)) { IsBackground = true }.Start();
             new Thread(() => Push(frames)) { IsBackground = true }.Start();
             var identity = Read(TRDE_NM);
-            if (identity == null || !Read(SN, out serialNumber, Text) || !Read(LOGIC_VER, out firmwareVersion, Text)
-                || !Read(WCF, out wavelengthCorrections, Doubles))
+            if (identity == null || !Read(SN, out string sn, Text) || !Read(LOGIC_VER, out string version, Text) || !Read(WCF, out List<double> wcf, Doubles))
             {
                 Close();
                 return false;
             }
+            serialNumber = sn;
+            firmwareVersion = version;
+            wavelengthCorrections = wcf;
             spType = Enum.IsDefined(typeof(SpectrometerType), I32(identity, 0)) ? (SpectrometerType)I32(identity, 0) : SpectrometerType.Unknown;
             pixelNumber = I32(identity, 4);
             minIntegrationTime = F64(identity, 8);
