@@ -131,7 +131,11 @@ namespace Solbera.NET.SDK
                         Fail(SocketSendSocketException, e.Message);
                         return null;
                     }
-                    if (!replies.TryTake(out var reply, ReplyTimeoutMs))
+                    InstructionPkg reply;
+                    while (replies.TryTake(out reply, ReplyTimeoutMs) && reply.OperationCode != op)
+                    {
+                    }
+                    if (reply == null)
                         continue;
                     if (connectionLost)
                     {

@@ -129,14 +129,16 @@ namespace Solbera.Tests
             Task.Run(() =>
             {
                 var from = new IPEndPoint(IPAddress.Any, 0);
-                for (int request = 0; request < 2; request++)
+                while (true)
                 {
                     byte op = fake.Receive(ref from)[2];
-                    var replies = op == OperationCode.TRIG_FLAG ? new[] { (StateCode.Read_ACK, Pack((int)IntegrationFlag.Completed)) }
-                        : new[] { (StateCode.Read_ACK, Pack((ushort)0, 0, 1000, (byte)0, (ushort)1, (byte)0, 25.0, false, (ushort)7)), (state, Pack(number)) };
-                    foreach (var (replyState, data) in replies)
+                    // A late reply to an earlier trigger poll comes before the frame and must be passed over.
+                    var completed = (OperationCode.TRIG_FLAG, StateCode.Read_ACK, Pack((int)IntegrationFlag.Completed));
+                    var replies = op == OperationCode.TRIG_FLAG ? new[] { completed }
+                        : new[] { completed, (op, StateCode.Read_ACK, Pack((ushort)0, 0, 1000, (byte)0, (ushort)1, (byte)0, 25.0, false, (ushort)7)), (op, state, Pack(number)) };
+                    foreach (var (replyOp, replyState, data) in replies)
                     {
-                        new InstructionParser().PackageToBytes(new InstructionPkg { StateCode = replyState, OperationCode = op, Data = data }, out var bytes);
+                        new InstructionParser().PackageToBytes(new InstructionPkg { StateCode = replyState, OperationCode = replyOp, Data = data }, out var bytes);
                         fake.Send(bytes, bytes.Length, from);
                     }
                 }
