@@ -45,7 +45,7 @@ namespace Solbera.Common.Data
         /// </summary>
         public int CompareTo(object obj)
         {
-            return this.Values.CompareTo(obj);
+            return obj is Peak other ? this.Values.CompareTo(other.Values) : this.Values.CompareTo(obj);
         }
 
         /// <summary>
